@@ -562,8 +562,8 @@ namespace VPOP3ImportGeoIP
                 // if no result specified, remove all entries that match from-addr+to-addr
 
                 var delCmd = new NpgsqlCommand("DELETE FROM geoipv4 WHERE addrfrom=:from AND addrto=:to;", conn);
-                delCmd.Parameters.Add(new NpgsqlParameter("from", NpgsqlTypes.NpgsqlDbType.Varchar));
-                delCmd.Parameters.Add(new NpgsqlParameter("to", NpgsqlTypes.NpgsqlDbType.Varchar));
+                delCmd.Parameters.Add(new NpgsqlParameter("from", NpgsqlTypes.NpgsqlDbType.Unknown));
+                delCmd.Parameters.Add(new NpgsqlParameter("to", NpgsqlTypes.NpgsqlDbType.Unknown));
 
                 delCmd.Parameters[0].Value = addrfrom;
                 delCmd.Parameters[1].Value = addrto;
@@ -588,8 +588,8 @@ namespace VPOP3ImportGeoIP
                 // if result specified, only remove the entry that matches from-addr+to-addr+result
 
                 var delCmd = new NpgsqlCommand("DELETE FROM geoipv4 WHERE addrfrom=:from AND addrto=:to AND result=:result;", conn);
-                delCmd.Parameters.Add(new NpgsqlParameter("from", NpgsqlTypes.NpgsqlDbType.Varchar));
-                delCmd.Parameters.Add(new NpgsqlParameter("to", NpgsqlTypes.NpgsqlDbType.Varchar));
+                delCmd.Parameters.Add(new NpgsqlParameter("from", NpgsqlTypes.NpgsqlDbType.Unknown));
+                delCmd.Parameters.Add(new NpgsqlParameter("to", NpgsqlTypes.NpgsqlDbType.Unknown));
                 delCmd.Parameters.Add(new NpgsqlParameter("result", NpgsqlTypes.NpgsqlDbType.Varchar));
 
                 delCmd.Parameters[0].Value = addrfrom;
